@@ -1,0 +1,16 @@
+namespace Daltabex
+{
+    public class BootData 
+    {
+        public string PathToGameFolder;
+
+        public int TimeLimit;
+
+        public string GetPath()
+        {
+            return PathContainer.Root + PathToGameFolder;
+        }
+
+    }
+
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Net;
+
+namespace Daltabex
+{
+    internal class DMXController : IDisposable
+    {
+        void Start()
+        {
+            StartPreset(Presets.NONE);
+        }
+
+        public void Dispose()
+        {
+            ConsomeURL(URL + ((char)_CurrentSet));
+        }
+
+        static string URL = "http://192.168.0.10/live.htm?O";
+
+        Presets _CurrentSet = Presets.NONE;
+
+        bool _Shutdown = false;
+
+        public void StartPreset(Presets preset)
+        {
+            if (_CurrentSet == preset)
+                return;
+
+            _CurrentSet = preset;
+
+            ConsomeURL(URL + ((char)_CurrentSet));
+        }
+
+        public void IncreaseSpeed(int amount)
+        {
+            for (int i = 0; i < amount; i++)
+            {
+                ConsomeURL(URL + "k");
+            }
+        }
+
+        public void DecreaseSpeed(int amount)
+        {
+            for (int i = 0; i < amount; i++)
+            {
+                ConsomeURL(URL + "j");
+            }
+        }
+
+        public void ResetSpeed()
+        {
+            ConsomeURL(URL + "l");
+        }
+
+        void ConsomeURL(string url)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            request.BeginGetResponse(null, request);
+        }
+    }
+}
