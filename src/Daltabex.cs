@@ -80,7 +80,9 @@ namespace Daltabex
 
             UDPServerBeacon.Start();
 
-            MainThread = Dispatcher.CurrentDispatcher;
+            //Application.Run does not pump this dispatcher under Mono, so it gets a loop of its own, that starts with the window as on Windows.
+            new Thread(() => { MainThread = Dispatcher.CurrentDispatcher; SpinWait.SpinUntil(() => _UI.IsHandleCreated); Dispatcher.Run(); }) { IsBackground = true }.Start();
+            SpinWait.SpinUntil(() => MainThread != null);
 
             APKTransferProvider.StartService();
 

@@ -32,4 +32,51 @@ namespace Daltabex
         FORCE_UPDATE = 4,
         ERROR = -1
     }
+
+    public enum GameCommand : byte
+    {
+        SendLanguage,
+        AssetsLoaded,
+        GameReady,
+        GamePaused,
+        GameResumed,
+        TutorialSkipped,
+        TutorialFinished,
+        CountDown,
+        Starting,
+        GameConnectionRefused
+    }
+
+    public enum DetectionCommand : byte
+    {
+        Callibrate,
+        GetPlayArea,
+        SetSettings,
+        DepthReset,
+        GetSettings,
+        ClearPlayArea,
+        GetDistance,
+        SetDistance,
+        CheckPlayAreaStatus,
+        GetOffset,
+        SetOffset,
+        HalfSendSize,
+        SetState,
+        GetState
+    }
+
+    public enum BeamerCommand : byte
+    {
+        PowerOn,
+        PowerOff,
+        PowerQuery,
+        KeyStoneUp,
+        KeyStoneDown,
+        FocusIn,
+        FocusOut,
+        ZoomIn,
+        ZoomOut,
+        SetInputHDMI1,
+        SetInputHDMI2
+    }
 }

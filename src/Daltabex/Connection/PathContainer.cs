@@ -34,6 +34,7 @@ namespace Daltabex {
 		public string LocalMenu;
 		public string BeamerModule;
 		public bool IsTestSetup;
+		public string DMXAddress;
 
 		private static PathContainer LoadPathContainer() {
 
@@ -93,6 +94,7 @@ namespace Daltabex {
 			LocalMenu = "LocalMenu" + Path.DirectorySeparatorChar + "Daltabex.exe";
 			BeamerModule = "BeamerModule" + Path.DirectorySeparatorChar + "ProjectorModule.exe";
 			IsTestSetup = true;
+			DMXAddress = "192.168.0.10";
 
 		}
 

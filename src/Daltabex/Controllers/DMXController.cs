@@ -12,10 +12,10 @@ namespace Daltabex
 
         public void Dispose()
         {
-            ConsomeURL(URL + ((char)_CurrentSet));
+            ConsomeURL(URL + ((char)_CurrentSet)).AsyncWaitHandle.WaitOne(2000);
         }
 
-        static string URL = "http://192.168.0.10/live.htm?O";
+        static string URL = "http://" + PathContainer.Instance.DMXAddress + "/live.htm?O";
 
         Presets _CurrentSet = Presets.NONE;
 
@@ -52,10 +52,10 @@ namespace Daltabex
             ConsomeURL(URL + "l");
         }
 
-        void ConsomeURL(string url)
+        IAsyncResult ConsomeURL(string url)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            request.BeginGetResponse(null, request);
+            return request.BeginGetResponse(null, request);
         }
     }
 }

@@ -43,7 +43,7 @@ namespace Daltabex
             {
                 _DetectionSoftware = Process.Start(startInfo);
             }
-            catch(FileNotFoundException ex)
+            catch(System.ComponentModel.Win32Exception ex)
             {
                 DaltabexCentralController.Instance.LogIssue("ERROR: Detection software not found.", MessageType.Error);
             }
@@ -107,6 +107,10 @@ namespace Daltabex
             try
             {
                 bytesRead = _DetectionSoftwareInterface.Client.EndReceive(ar);
+            }
+            catch (ObjectDisposedException)
+            {
+                return; //closed by Dispose
             }
             catch (SocketException e)
             {
@@ -199,7 +203,7 @@ namespace Daltabex
                             break;
                         case 2: //Info
                             length = message[1];
-                            str = DaltabexCentralController.GetString(message.GetRange(1, length).ToArray());
+                            str = DaltabexCentralController.GetString(message.GetRange(2, length).ToArray());
                             DaltabexCentralController.Instance.LogIssue(str, MessageType.Info);
                             DaltabexCentralController.Instance.DistributeMessage(str);//game verbose
                             break;
@@ -228,6 +232,8 @@ namespace Daltabex
             else
             {
                 DaltabexCentralController.Instance.LogIssue("Central received empty message from detection system.", MessageType.Warning);
+                LostConnection();
+                return;
             }
 
             AsyncSocketStateContainer newVouchForTransport = new AsyncSocketStateContainer();

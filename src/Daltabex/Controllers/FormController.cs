@@ -17,6 +17,7 @@ namespace Daltabex
 
         public void Log(string msg)
         {
+            Console.WriteLine(msg);
             try
             {
                 this.Invoke(new Action(() => WriteToLog(msg)));

@@ -43,6 +43,7 @@ namespace Daltabex
             if (!exeFile.Equals(string.Empty))
             {
                 GameProcess = Process.Start(exeFile);
+                System.Threading.Tasks.Task.Delay(15000).ContinueWith(t => Check());
             }            
         }
 
@@ -146,6 +147,7 @@ namespace Daltabex
             try
             {
                 int bytesRead = _Game.Client.EndReceive(ar);
+                if (bytesRead == 0) { CloseConnection(); return; }
 
                 ProcessMessage(container.Buffer[0]);
 
