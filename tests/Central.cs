@@ -40,6 +40,7 @@ namespace Daltabex.Tests
 
             string template = Path.Combine(Path.GetTempPath(), "daltabex-layout-" + Guid.NewGuid());
             Directory.CreateDirectory(template);
+            AppDomain.CurrentDomain.ProcessExit += (sender, args) => Directory.Delete(template, true);
             foreach (string file in new[] { "Daltabex.exe", "BuildVersionAPP.txt" })
                 File.Copy(Path.Combine(built, file), Path.Combine(template, file));
             Run("bash", Path.Combine(root, "stubs", "layout.sh") + " " + template);

@@ -153,6 +153,10 @@ namespace Daltabex.Tests
 
                 central.Send(0xB);
                 Central.WaitFor(() => central.Running("CallibrationAid.exe").Count == 0, "the game to end");
+                central.Send(0x7);
+                central.Expect(0x5); //the closed game connection is no longer read
+                lock (central.Output)
+                    Assert.DoesNotContain(central.Output, line => line.Contains("Game send invallid message."));
             }
         }
 
