@@ -38,9 +38,10 @@ namespace Daltabex.Tests
             while (!Directory.Exists(Path.Combine(root, "stubs")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
 
-            string template = Path.Combine(Path.GetTempPath(), "daltabex-layout-" + Guid.NewGuid());
+            string template = Path.Combine(built, "layout");
+            if (Directory.Exists(template))
+                Directory.Delete(template, true);
             Directory.CreateDirectory(template);
-            AppDomain.CurrentDomain.ProcessExit += (sender, args) => Directory.Delete(template, true);
             foreach (string file in new[] { "Daltabex.exe", "BuildVersionAPP.txt" })
                 File.Copy(Path.Combine(built, file), Path.Combine(template, file));
             Run("bash", Path.Combine(root, "stubs", "layout.sh") + " " + template);

@@ -12,7 +12,7 @@ namespace Daltabex
 
         public void Dispose()
         {
-            ConsomeURL(URL + ((char)_CurrentSet)).AsyncWaitHandle.WaitOne(2000);
+            ConsomeURL(URL + ((char)_CurrentSet)).AsyncWaitHandle.WaitOne(5000);
         }
 
         static string URL = "http://" + PathContainer.Instance.DMXAddress + "/live.htm?O";
