@@ -20,7 +20,9 @@ static class DetectionSoftwareStub
             _Central = central.GetStream();
             BinaryReader reader = new BinaryReader(_Central);
 
+#pragma warning disable 219 //the half size is kept, though no command asks for it
             byte filter = 0, size = 0, distance = 0, halfSize = 0, state = 0;
+#pragma warning restore 219
             short offset = 0;
             byte[] corners = new byte[32];
             bool calibrated = false;
