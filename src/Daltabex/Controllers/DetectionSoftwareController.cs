@@ -21,6 +21,7 @@ namespace Daltabex
         Process _DetectionSoftware;
         TcpListener _Listener;
         TcpClient _DetectionSoftwareInterface;
+        volatile bool _Disposed;
 
         void ListenForDetectionSoftware()
         {
@@ -108,7 +109,7 @@ namespace Daltabex
             {
                 bytesRead = _DetectionSoftwareInterface.Client.EndReceive(ar);
             }
-            catch (ObjectDisposedException)
+            catch (Exception) when (_Disposed)
             {
                 return; //closed by Dispose
             }
@@ -445,6 +446,7 @@ namespace Daltabex
 
         public void Dispose()
         {
+            _Disposed = true;
             _Listener.Stop();
 
             if (_DetectionSoftwareInterface != null)

@@ -32,7 +32,16 @@ namespace Daltabex
 
         private void DoneSending(IAsyncResult ar)
         {
-            _Connection.Client.EndSend(ar);
+            try
+            {
+                _Connection.Client.EndSend(ar);
+            }
+            catch (NullReferenceException)
+            {
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         void ReceiveMessage(IAsyncResult ar)
