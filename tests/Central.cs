@@ -27,7 +27,7 @@ namespace Daltabex.Tests
         {
             Run("cp", "-r " + Template + " " + Folder);
             if (remove != null)
-                File.Delete(Path.Combine(Folder, remove));
+                Run("rm", "-r " + Path.Combine(Folder, remove));
             Start(args);
         }
 

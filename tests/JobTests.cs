@@ -50,6 +50,8 @@ namespace Daltabex.Tests
                 string[] programs = { "InteractiveSurfaceDetectionSoftware.exe", "ProjectorModule.exe", "LocalMenu" };
                 Central.WaitFor(() => programs.All(program => central.Running(program).Count > 0), "the programs to start");
                 central.ExpectLine("Projector module: PowerOn, power on, input SetInputHDMI1");
+                central.Send(0x24);
+                central.ExpectLine("CallibrationAid.exe: language en"); //its connection is closed at exit
 
                 central.Send(0x14);
                 Assert.Equal(1, central.ExitCode());
@@ -60,10 +62,11 @@ namespace Daltabex.Tests
         [Fact]
         public void MissingDetectionSoftwareEndsWithExitCodeFour()
         {
-            using (Central central = new Central(remove: "DetectionSoftware/InteractiveSurfaceDetectionSoftware.exe"))
-            {
-                Assert.Equal(4, central.ExitCode());
-            }
+            foreach (string missing in new[] { "DetectionSoftware/InteractiveSurfaceDetectionSoftware.exe", "DetectionSoftware" })
+                using (Central central = new Central(remove: missing))
+                {
+                    Assert.Equal(4, central.ExitCode());
+                }
         }
 
         [Fact]
@@ -120,6 +123,13 @@ namespace Daltabex.Tests
                 central.Send(0x7, 0x26);
                 central.Expect(Bytes((byte)0x5, (byte)2, FixedPins));
                 central.Expect(0x11);
+
+                for (int drop = 0; drop < 5; drop++) //the reset comes before the answer is sent about every other time
+                    using (TcpClient dropped = new TcpClient("127.0.0.1", 2238) { LingerState = new LingerOption(true, 0) })
+                        dropped.GetStream().Write(new byte[] { 0x7 }, 0, 1);
+                central.ExpectLine("A Gui lost connection.");
+                central.Send(0x14);
+                Assert.Equal(1, central.ExitCode()); //not 255 from a send that failed
             }
         }
 
@@ -165,6 +175,8 @@ namespace Daltabex.Tests
         {
             using (Central central = new Central())
             {
+                central.Send(Bytes((byte)0x11, (short)11900)); //names no game folder
+                central.ExpectLine("Warning: Invalid structure path lookup.");
                 central.Send(Bytes((byte)0x11, Menu(central)[4]));
                 central.ExpectLine("Games/Garden/Level2/Garden.exe: language en");
             }
@@ -195,6 +207,7 @@ namespace Daltabex.Tests
             using (Central central = new Central())
             {
                 byte[] corners = Bytes(1f, 2f, 3f, 4f, 5f, 6f, 7f, 8f);
+                central.Send(0x19); //before the detection software has connected
                 central.ExpectLine("Detection software stand-in connected"); //the whole info text
                 central.Send(Bytes((byte)0x1A, (short)33, (byte)0x19));
                 central.Expect(0xD, 33);
@@ -216,6 +229,7 @@ namespace Daltabex.Tests
                 central.Expect(0x6, 1);
                 central.Running("InteractiveSurfaceDetectionSoftware.exe").ForEach(Central.Kill);
                 central.Expect(0x6, 0);
+                central.Send(0x19, 0x19); //to the lost connection
                 central.Expect(0x6, 1); //started again, and connected
             }
         }

@@ -77,6 +77,8 @@ namespace Daltabex {
 
 		private string FindExe(string folder) {
 
+			if (!Directory.Exists(folder)) { return string.Empty; }
+
 			foreach(string filename in Directory.GetFiles(folder)) {
 
 				if (Path.GetExtension(filename) == ".exe" && !Path.GetFileName(filename).Contains("Launcher") && !Path.GetFileName(filename).Contains("CrashHandler")) { return Path.GetFileName(filename); }

@@ -53,7 +53,8 @@ namespace Daltabex {
 
 			try {
 
-				_ConnectedInterfaces.Add(new GuiConnection(_Listener.EndAcceptTcpClient(ar), this));
+				GuiConnection gui = new GuiConnection(_Listener.EndAcceptTcpClient(ar), this);
+				lock (this) { _ConnectedInterfaces = new List<GuiConnection>(_ConnectedInterfaces) { gui }; } //a new list: other threads may be sending to the old one
 				DaltabexCentralController.Instance.LogIssue("New gui connected.", MessageType.Info);
 				_Listener.BeginAcceptTcpClient(ConnectGui, _Listener);
 
@@ -586,7 +587,7 @@ namespace Daltabex {
 		}
 		public void LostConnection(GuiConnection sender) {
 
-			_ConnectedInterfaces.Remove(sender);
+			lock (this) { _ConnectedInterfaces = _ConnectedInterfaces.FindAll(con => con != sender); }
 
 			DaltabexCentralController.Instance.LogIssue("A Gui lost connection.", MessageType.Warning);
 
@@ -604,7 +605,7 @@ namespace Daltabex {
 				con.Dispose();
 
 			}
-			_ConnectedInterfaces.Clear();
+			lock (this) { _ConnectedInterfaces = new List<GuiConnection>(); }
 
 			if (_LocalMenu != null) {
 				_LocalMenu.CloseMainWindow();

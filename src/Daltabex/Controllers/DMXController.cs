@@ -55,7 +55,17 @@ namespace Daltabex
         IAsyncResult ConsomeURL(string url)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            return request.BeginGetResponse(null, request);
+            return request.BeginGetResponse(ar =>
+            {
+                try
+                {
+                    request.EndGetResponse(ar).Close();
+                }
+                catch (WebException e)
+                {
+                    e.Response?.Close();
+                }
+            }, request);
         }
     }
 }

@@ -426,9 +426,12 @@ namespace Daltabex
 
         void SendMessage(byte[] data)
         {
+            if (_DetectionSoftwareInterface == null)
+                return;
+
             try
             {
-                _DetectionSoftwareInterface.Client.BeginSend(data, 0, data.Length, 0, CommandSend, _DetectionSoftwareInterface);
+                _DetectionSoftwareInterface.Client.BeginSend(data, 0, data.Length, 0, CommandSend, _DetectionSoftwareInterface.Client);
             }
             catch(SocketException e)
             {
@@ -441,7 +444,12 @@ namespace Daltabex
 
         void CommandSend(IAsyncResult ar)
         {
-            _DetectionSoftwareInterface.Client.EndSend(ar);
+            try
+            {
+                ((Socket)ar.AsyncState).EndSend(ar);
+            }
+            catch (SocketException) { } //the connection was lost
+            catch (ObjectDisposedException) { }
         }
 
         public void Dispose()
@@ -454,8 +462,8 @@ namespace Daltabex
 
             if (_DetectionSoftware != null)
             {
-                if (!_DetectionSoftware.HasExited)
-                    _DetectionSoftware.CloseMainWindow();
+                if (!_DetectionSoftware.HasExited && !_DetectionSoftware.CloseMainWindow())
+                    _DetectionSoftware.Kill(); //started hidden, it has no main window to close
 
                 _DetectionSoftware.Dispose();
             }

@@ -119,7 +119,7 @@ namespace Daltabex
 
             try
             {
-                _Game.Client.BeginSend(data, 0, data.Length, 0, CommandSend, _Game);
+                _Game.Client.BeginSend(data, 0, data.Length, 0, CommandSend, _Game.Client);
             }
             catch (SocketException e)
             {
@@ -132,7 +132,12 @@ namespace Daltabex
 
         void CommandSend(IAsyncResult ar)
         {
-            _Game.Client.EndSend(ar);
+            try
+            {
+                ((Socket)ar.AsyncState).EndSend(ar);
+            }
+            catch (SocketException) { } //the connection was lost
+            catch (ObjectDisposedException) { }
 
             if (_MessageQueue.Count > 0)
             {
@@ -156,7 +161,7 @@ namespace Daltabex
             }
             catch (Exception)
             {
-                if (!_Game.Connected)
+                if (_Game?.Client?.Connected == false)
                 {
                 }
             }

@@ -105,7 +105,7 @@ namespace Daltabex
                     }
                 }
             }
-            catch (DirectoryNotFoundException ex)
+            catch (Exception ex) when (ex is DirectoryNotFoundException || ex is IndexOutOfRangeException)
             {
                 DaltabexCentralController.Instance.LogIssue("Invalid structure path lookup.", MessageType.Warning);
 

@@ -42,6 +42,10 @@ namespace Daltabex
             catch (ObjectDisposedException)
             {
             }
+            catch (SocketException)
+            {
+                //the connection was lost
+            }
         }
 
         void ReceiveMessage(IAsyncResult ar)
