@@ -90,7 +90,7 @@ namespace Daltabex
 
             try
             {
-                if (_DetectionSoftware.HasExited)
+                if (_DetectionSoftware.WaitForExit(1000)) //its connection can close a moment before its end is seen
                     BootDetectionSoftware();
 
                 _Listener.BeginAcceptTcpClient(ConnectWithKinectDetectionSoftware, _Listener);

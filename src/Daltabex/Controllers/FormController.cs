@@ -20,7 +20,7 @@ namespace Daltabex
             Console.WriteLine(msg);
             try
             {
-                this.Invoke(new Action(() => WriteToLog(msg)));
+                this.BeginInvoke(new Action(() => WriteToLog(msg))); //under Mono, Invoke runs it on this thread while the window is being created
             }
             catch (InvalidOperationException) 
             {
