@@ -41,8 +41,8 @@ namespace Daltabex
             {
                 _BeamerModuleInterface = _Listener.EndAcceptTcpClient(ar);
 
-                AsyncSocketStateContainer vouchForTransport = new AsyncSocketStateContainer();
-                _BeamerModuleInterface.Client.BeginReceive(vouchForTransport.Buffer, 0, vouchForTransport.Buffer.Length, 0, RecieveMessageFromBeamerModule, vouchForTransport);
+                AsyncSocketStateContainer receiveState = new AsyncSocketStateContainer();
+                _BeamerModuleInterface.Client.BeginReceive(receiveState.Buffer, 0, receiveState.Buffer.Length, 0, RecieveMessageFromBeamerModule, receiveState);
 
                 _Listener.BeginAcceptTcpClient(ConnectWithBeamerModule, _Listener);
 
@@ -70,8 +70,8 @@ namespace Daltabex
 
                 if (bytesRead > 0)
                 {
-                    AsyncSocketStateContainer vouchForTransport = new AsyncSocketStateContainer();
-                    _BeamerModuleInterface.Client.BeginReceive(vouchForTransport.Buffer, 0, vouchForTransport.Buffer.Length, 0, RecieveMessageFromBeamerModule, vouchForTransport);
+                    AsyncSocketStateContainer receiveState = new AsyncSocketStateContainer();
+                    _BeamerModuleInterface.Client.BeginReceive(receiveState.Buffer, 0, receiveState.Buffer.Length, 0, RecieveMessageFromBeamerModule, receiveState);
                     return;
                 }
             }

@@ -69,8 +69,8 @@ namespace Daltabex
             {
                 _DetectionSoftwareInterface = _Listener.EndAcceptTcpClient(ar);
                 
-                AsyncSocketStateContainer vouchForTransport = new AsyncSocketStateContainer();
-                _DetectionSoftwareInterface.Client.BeginReceive(vouchForTransport.Buffer, 0, vouchForTransport.Buffer.Length, 0, RecieveMessageFromDetectionSoftware, vouchForTransport);
+                AsyncSocketStateContainer receiveState = new AsyncSocketStateContainer();
+                _DetectionSoftwareInterface.Client.BeginReceive(receiveState.Buffer, 0, receiveState.Buffer.Length, 0, RecieveMessageFromDetectionSoftware, receiveState);
 
                 _Listener.BeginAcceptTcpClient(ConnectWithKinectDetectionSoftware, _Listener);
 
@@ -237,10 +237,10 @@ namespace Daltabex
                 return;
             }
 
-            AsyncSocketStateContainer newVouchForTransport = new AsyncSocketStateContainer();
+            AsyncSocketStateContainer newReceiveState = new AsyncSocketStateContainer();
             try
             {
-                _DetectionSoftwareInterface.Client.BeginReceive(newVouchForTransport.Buffer, 0, newVouchForTransport.Buffer.Length, 0, RecieveMessageFromDetectionSoftware, newVouchForTransport);
+                _DetectionSoftwareInterface.Client.BeginReceive(newReceiveState.Buffer, 0, newReceiveState.Buffer.Length, 0, RecieveMessageFromDetectionSoftware, newReceiveState);
             }
             catch (SocketException se)
             {

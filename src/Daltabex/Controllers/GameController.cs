@@ -87,8 +87,8 @@ namespace Daltabex
             {
                 _Game = _Listener.EndAcceptTcpClient(ar);
 
-                AsyncSocketStateContainer vouchForTransport = new AsyncSocketStateContainer();
-                _Game.Client.BeginReceive(vouchForTransport.Buffer, 0, vouchForTransport.Buffer.Length, 0, ReciveMessage, vouchForTransport);
+                AsyncSocketStateContainer receiveState = new AsyncSocketStateContainer();
+                _Game.Client.BeginReceive(receiveState.Buffer, 0, receiveState.Buffer.Length, 0, ReciveMessage, receiveState);
 
 
                 _Listener.BeginAcceptSocket(ConnectWithSoftware, _Listener);
@@ -156,8 +156,8 @@ namespace Daltabex
 
                 ProcessMessage(container.Buffer[0]);
 
-                AsyncSocketStateContainer vouchForTransport = new AsyncSocketStateContainer();
-                _Game.Client.BeginReceive(vouchForTransport.Buffer, 0, vouchForTransport.Buffer.Length, 0, ReciveMessage, vouchForTransport);
+                AsyncSocketStateContainer receiveState = new AsyncSocketStateContainer();
+                _Game.Client.BeginReceive(receiveState.Buffer, 0, receiveState.Buffer.Length, 0, ReciveMessage, receiveState);
             }
             catch (Exception)
             {

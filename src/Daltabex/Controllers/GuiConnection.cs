@@ -14,8 +14,8 @@ namespace Daltabex
             _Connection = conn;
             _RemoteGuiController = remoteGuiController;
 
-            AsyncSocketStateContainer vouchForTransport = new AsyncSocketStateContainer();
-            _Connection.Client.BeginReceive(vouchForTransport.Buffer, 0, vouchForTransport.Buffer.Length, 0, ReceiveMessage, vouchForTransport);
+            AsyncSocketStateContainer receiveState = new AsyncSocketStateContainer();
+            _Connection.Client.BeginReceive(receiveState.Buffer, 0, receiveState.Buffer.Length, 0, ReceiveMessage, receiveState);
         }
 
         public void SendMessage(byte[] data)
@@ -77,10 +77,10 @@ namespace Daltabex
             {
                 DaltabexCentralController.MainThread.BeginInvoke(DispatcherPriority.Normal, new Action(() => _RemoteGuiController.ProcessMessage(state.Buffer, bytesRead)));
 
-                AsyncSocketStateContainer vouchForTransport = new AsyncSocketStateContainer();
+                AsyncSocketStateContainer receiveState = new AsyncSocketStateContainer();
                 try
                 {
-                    _Connection.Client.BeginReceive(vouchForTransport.Buffer, 0, vouchForTransport.Buffer.Length, 0, ReceiveMessage, vouchForTransport);
+                    _Connection.Client.BeginReceive(receiveState.Buffer, 0, receiveState.Buffer.Length, 0, ReceiveMessage, receiveState);
                 }
                 catch (SocketException e)
                 {
