@@ -113,9 +113,9 @@ namespace Daltabex
             Application.Run(_UI);
         }
 
-        public void BeamerIsOn(byte resopnse)
+        public void BeamerIsOn(byte response)
         {
-            if (resopnse == 1)
+            if (response == 1)
             {
                 _BeamerIsOn = true;
             }
@@ -363,7 +363,7 @@ namespace Daltabex
             _DetectionSoftware.SetOffset(offset);
         }
 
-        internal void SetLangauge(string code)
+        internal void SetLanguage(string code)
         {
             SystemLanguage = code;
             _Game.SendLanguage(code);

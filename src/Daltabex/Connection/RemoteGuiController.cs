@@ -496,10 +496,10 @@ namespace Daltabex {
 
 					break;
 
-				//Set Langauge
+				//Set Language
 				case (0x1D):
 
-					DaltabexCentralController.Instance.SetLangauge(Encoding.ASCII.GetString(new byte[] { messageData[1], messageData[2] }));
+					DaltabexCentralController.Instance.SetLanguage(Encoding.ASCII.GetString(new byte[] { messageData[1], messageData[2] }));
 					commandLength = 3;
 
 					break;

@@ -12,7 +12,7 @@ namespace Daltabex
 
         public void Dispose()
         {
-            ConsomeURL(URL + ((char)_CurrentSet)).AsyncWaitHandle.WaitOne(5000);
+            ConsumeURL(URL + ((char)_CurrentSet)).AsyncWaitHandle.WaitOne(5000);
         }
 
         static string URL = "http://" + PathContainer.Instance.DMXAddress + "/live.htm?O";
@@ -28,14 +28,14 @@ namespace Daltabex
 
             _CurrentSet = preset;
 
-            ConsomeURL(URL + ((char)_CurrentSet));
+            ConsumeURL(URL + ((char)_CurrentSet));
         }
 
         public void IncreaseSpeed(int amount)
         {
             for (int i = 0; i < amount; i++)
             {
-                ConsomeURL(URL + "k");
+                ConsumeURL(URL + "k");
             }
         }
 
@@ -43,16 +43,16 @@ namespace Daltabex
         {
             for (int i = 0; i < amount; i++)
             {
-                ConsomeURL(URL + "j");
+                ConsumeURL(URL + "j");
             }
         }
 
         public void ResetSpeed()
         {
-            ConsomeURL(URL + "l");
+            ConsumeURL(URL + "l");
         }
 
-        IAsyncResult ConsomeURL(string url)
+        IAsyncResult ConsumeURL(string url)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             return request.BeginGetResponse(ar =>
