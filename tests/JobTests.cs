@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Daltabex.Tests
 {
-    // The jobs of ../shared/JOBS.md, each through a started Daltabex.exe, as a tablet uses it.
+    // Each job of the central, through a started Daltabex.exe, as a tablet uses it.
     // GameIDs.xml of the layout: Pong 1, Garden 2, Level1 3, Level2 4, DebugTool 5.
     public class JobTests
     {
